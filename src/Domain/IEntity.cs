@@ -1,0 +1,6 @@
+namespace Velreza.Domain;
+
+public interface IEntity<TId>
+{
+    TId Id { get; }
+}

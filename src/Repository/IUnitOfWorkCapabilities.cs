@@ -1,0 +1,6 @@
+namespace Velreza.Repository;
+
+public interface IUnitOfWorkCapabilities
+{
+    UnitOfWorkProfile Capabilities { get; }
+}

@@ -1,0 +1,6 @@
+namespace Velreza.Repository;
+
+public enum UnitOfWorkCommitMode
+{
+    AmbientWithReadOverlayOnPendingShadow
+}

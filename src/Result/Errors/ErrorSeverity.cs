@@ -1,0 +1,6 @@
+namespace Velreza.Result.Errors;
+
+public enum ErrorSeverity
+{
+    Exception
+}

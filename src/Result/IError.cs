@@ -1,0 +1,8 @@
+namespace Velreza.Result;
+
+public interface IError
+{
+    string Code { get; }
+
+    string Message { get; }
+}
