@@ -46,10 +46,10 @@ internal static class MishimaDbEntitySchemas
     /// </summary>
     internal static ImmutableArray<MishimaTypeDescriptor> CreateSchema(params string[] logicalTypeNames)
     {
-        var b = ImmutableArray.CreateBuilder<MishimaTypeDescriptor>(logicalTypeNames.Length);
+        var builder = ImmutableArray.CreateBuilder<MishimaTypeDescriptor>(logicalTypeNames.Length);
 
-        foreach (var t in logicalTypeNames) b.Add(CreateDocumentRowType(t));
+        foreach (var logicalTypeName in logicalTypeNames) builder.Add(CreateDocumentRowType(logicalTypeName));
 
-        return b.ToImmutable();
+        return builder.ToImmutable();
     }
 }
