@@ -16,8 +16,7 @@ internal static class MishimaDbEntitySchemas
     internal const ushort IdFieldOrdinal = 0;
 
     /// <summary>
-    /// Cell position of the JSON payload; TryDeserializeRow reads cell 1 directly, so changing this
-    /// breaks reads.
+    /// Cell position of the JSON payload; writes put it here and TryDeserializeRow reads it from here.
     /// </summary>
     internal const ushort PayloadFieldOrdinal = 1;
 

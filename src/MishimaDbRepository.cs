@@ -206,12 +206,12 @@ public sealed class MishimaDbRepository<TEntity, TId> : IRepository<TEntity, TId
     {
         // A row needs at least Id and Payload cells; fewer means it was not written by this
         // repository.
-        if (row.Cells.Length <= 1)
+        if (row.Cells.Length <= MishimaDbEntitySchemas.PayloadFieldOrdinal)
             return Result.Error<TEntity>(new SimpleError("Stored row is missing payload column.", "CORRUPT", ErrorSeverity.Exception));
 
         try
         {
-            var json = row.Cells[1].GetUtf8String();
+            var json = row.Cells[MishimaDbEntitySchemas.PayloadFieldOrdinal].GetUtf8String();
             // Must use the same options as writes, or camelCase property names would not bind
             // back.
             var entity = JsonSerializer.Deserialize<TEntity>(json, MishimaDbRepositoryJsonOptions.Instance);
