@@ -96,7 +96,7 @@ public sealed class MishimaDbRepository<TEntity, TId> : IRepository<TEntity, TId
         return ExecuteMutation(
             entity,
             (tx, logicalTypeName, cells) => tx.TryInsertRow(logicalTypeName, cells),
-            (error, e) => MishimaDbRepositoryPersistenceRouter.MapAfterAdd<TEntity, TId>(error, e));
+            MishimaDbRepositoryPersistenceRouter.MapAfterAdd<TEntity, TId>);
     }
 
     /// <inheritdoc />
@@ -127,7 +127,7 @@ public sealed class MishimaDbRepository<TEntity, TId> : IRepository<TEntity, TId
                 if (!deleted.IsSuccess()) return deleted;
                 return tx.TryInsertRow(logicalTypeName, cells);
             },
-            (error, e) => MishimaDbRepositoryPersistenceRouter.MapAfterReplace<TEntity, TId>(error, e));
+            MishimaDbRepositoryPersistenceRouter.MapAfterReplace<TEntity, TId>);
     }
 
     /// <inheritdoc />
@@ -149,7 +149,7 @@ public sealed class MishimaDbRepository<TEntity, TId> : IRepository<TEntity, TId
         return ExecuteMutation(
             entity,
             (tx, logicalTypeName, _) => tx.TryDeleteRow(logicalTypeName, MishimaCellValue.Utf8String(primaryKey)),
-            (error, e) => MishimaDbRepositoryPersistenceRouter.MapAfterDelete<TEntity, TId>(error, e));
+            MishimaDbRepositoryPersistenceRouter.MapAfterDelete<TEntity, TId>);
     }
 
     private Result ExecuteMutation(
